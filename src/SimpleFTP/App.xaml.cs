@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace SimpleFTP
+{
+    public partial class App : Application
+    {
+    }
+}
