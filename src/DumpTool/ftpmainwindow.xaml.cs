@@ -158,8 +158,9 @@ namespace DumpTool
                 }
                 finally
                 {
-                    // The finally block also runs on the early returns, so the secure strings and
-                    // unmanaged BSTR copies are always released.
+                    // The finally block also runs on the early returns, so the session is closed and
+                    // the secure strings and unmanaged BSTR copies are always released.
+                    client?.Disconnect();
                     username.Dispose();
                     password.Dispose();
                     Marshal.ZeroFreeBSTR(usernameptr);
