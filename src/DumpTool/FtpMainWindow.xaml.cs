@@ -8,7 +8,6 @@ using System.Security;
 using System.Windows;
 using System.Windows.Forms;
 using System.Windows.Threading;
-using DialogResult = System.Windows.Forms.DialogResult;
 
 namespace DumpTool
 {
@@ -34,7 +33,7 @@ namespace DumpTool
         public FtpMainWindow()
         {
             InitializeComponent();
-            folderBrowserDialog = new System.Windows.Forms.FolderBrowserDialog();
+            folderBrowserDialog = new FolderBrowserDialog();
         }
 
         //链接到控制台文本框
@@ -73,8 +72,7 @@ namespace DumpTool
                 client.Disconnect();
             }
 
-            var folderBrowserResult = folderBrowserDialog.ShowDialog();
-            if (folderBrowserResult == System.Windows.Forms.DialogResult.OK)
+            if (folderBrowserDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 string folderPath = folderBrowserDialog.SelectedPath;
                 SecureString username = GetUserName();
