@@ -87,10 +87,10 @@ namespace DumpTool
                     var url = ParseUrlForFTP(txt_server.Text, "21");
                     client = new FtpClient(url, stringUserName, stringPwd);
                     AppendConsole("正在连接" + url);
-                    var isConnect = await client.AutoConnectAsync();
+                    var profile = await client.AutoConnectAsync();
 
                     // A null result means no connection profile worked.
-                    if (isConnect == null)
+                    if (profile == null)
                     {
                         AppendConsole("连接失败");
                         return;
@@ -131,8 +131,8 @@ namespace DumpTool
                                            FileMode.Create))
                                 {
                                     AppendConsole("开始下载文件" + fileItem.Name);
-                                    bool profile_result = await client.DownloadAsync(fileStream, fileItem.FullName);
-                                    AppendConsole(profile_result
+                                    bool isDownloaded = await client.DownloadAsync(fileStream, fileItem.FullName);
+                                    AppendConsole(isDownloaded
                                         ? "下载" + fileItem.Name + "成功"
                                         : "下载" + fileItem.Name + "失败");
                                 }
